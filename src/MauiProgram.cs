@@ -19,8 +19,10 @@ public static class MauiProgram
         builder.Services.AddMauiBlazorWebView();
 
         // ApiSession and UpdateService both resolve this client by name and rely on its BaseAddress.
+        // ApiSession keeps the tokens itself, so the handler must not keep cookies of its own.
         var serverUrl = Environment.GetEnvironmentVariable("AUDIOCHAT_SERVER_URL") ?? DefaultServerUrl;
-        builder.Services.AddHttpClient(ApiSession.HttpClientName, client => client.BaseAddress = new Uri(serverUrl));
+        builder.Services.AddHttpClient(ApiSession.HttpClientName, client => client.BaseAddress = new Uri(serverUrl))
+            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { UseCookies = false });
         builder.Services.AddSingleton<ApiSession>();
         builder.Services.AddSingleton<UpdateService>();
         builder.Services.AddSingleton<IAudioBackgroundService, WinUI.AudioBackgroundService>();

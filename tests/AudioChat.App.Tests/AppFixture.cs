@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using AudioChat.App;
+using AudioChat.Server;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using PuppeteerSharp;
 using Xunit;
@@ -7,13 +8,15 @@ using Xunit;
 namespace AudioChat.App.Tests;
 
 /// <summary>
-/// Starts the program once, through its own entry point, as its users start it.
+/// Starts the server stand-in, then the program once, through its own entry point, as its users start it.
 /// </summary>
 public sealed class AppFixture : IAsyncLifetime
 {
     public const string ArgumentsBefore = "--enable-features=TestOnlyFeature --lang=ru";
 
     public IPage Page { get; private set; } = null!;
+
+    public Uri ServerUrl { get; private set; } = null!;
 
     public Microsoft.Maui.Controls.Window Window => Microsoft.Maui.Controls.Application.Current!.Windows[0];
 
@@ -22,6 +25,11 @@ public sealed class AppFixture : IAsyncLifetime
         var home = Directory.CreateTempSubdirectory("audiochat-tests").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", ArgumentsBefore);
+
+        var server = AudioChatServer.Build(new[] { "--Urls=http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
+        await server.StartAsync();
+        ServerUrl = new Uri(server.Urls.First() + "/");
+        Environment.SetEnvironmentVariable("AUDIOCHAT_SERVER_URL", ServerUrl.ToString());
 
         var entry = typeof(MauiProgram).Assembly.EntryPoint!;
         new Thread(() => entry.Invoke(null, new object[] { Array.Empty<string>() })) { IsBackground = true }.Start();
