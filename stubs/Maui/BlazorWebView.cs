@@ -64,8 +64,11 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
         {
             ExecutablePath = "/usr/bin/chromium",
             Headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")),
-            Args = arguments.ToArray(),
+            Args = arguments.Append("--app=about:blank").ToArray(),
+            IgnoredDefaultArgs = new[] { "--enable-automation" },
             DefaultViewport = null,
+            // WebView2 keeps its profile (localStorage among it) in the user's data folder.
+            UserDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AudioChat.App", "WebView"),
         });
         browser.Disconnected += (_, _) => closed();
         var page = (await browser.PagesAsync()).FirstOrDefault() ?? await browser.NewPageAsync();

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
 using AudioChat.App;
 using AudioChat.Server;
 using Microsoft.AspNetCore.Components.WebView.Maui;
@@ -49,10 +51,57 @@ public sealed class AppFixture : IAsyncLifetime
     public Task WaitForPageAsync(string name) =>
         Page.WaitForFunctionAsync("name => document.documentElement.dataset.page === name", new WaitForFunctionOptions { Timeout = 30000 }, name);
 
+    /// <summary>Opens a route of the app in its window and waits for its page script.</summary>
+    public async Task OpenAsync(string route, string page)
+    {
+        await Page.GoToAsync("https://0.0.0.0/" + route);
+        await WaitForPageAsync(page);
+    }
+
+    /// <summary>Fills the page's inputs by id and submits the form.</summary>
+    public async Task SubmitAsync(string formId, params (string Id, string Value)[] fields)
+    {
+        foreach (var (id, value) in fields)
+            await Page.EvaluateFunctionAsync("(id, value) => document.getElementById(id).value = value", id, value);
+        await Page.EvaluateFunctionAsync("id => document.getElementById(id).requestSubmit()", formId);
+    }
+
+    public Task<string> TextAsync(string selector) =>
+        Page.EvaluateFunctionAsync<string>("s => document.querySelector(s)?.textContent ?? ''", selector);
+
+    /// <summary>Waits until the element's text contains the given part.</summary>
+    public Task WaitForTextAsync(string selector, string part) =>
+        Page.WaitForFunctionAsync("(s, part) => (document.querySelector(s)?.textContent ?? '').includes(part)",
+            new WaitForFunctionOptions { Timeout = 20000 }, selector, part);
+
+    /// <summary>Another client of the server, signed in as a new (or the given) account.</summary>
+    public async Task<(HttpClient Client, string NickName, int Id)> NewClientAsync(string? nickName = null, string password = "secret1")
+    {
+        nickName ??= "peer" + Guid.NewGuid().ToString("N")[..8];
+        var client = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() }) { BaseAddress = ServerUrl };
+        var body = new { nickName, password };
+        var response = await client.PostAsJsonAsync("api/Auth/register", body);
+        if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
+            response = await client.PostAsJsonAsync("api/Auth/login", body);
+        var user = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+        return (client, nickName, user.GetProperty("id").GetInt32());
+    }
+
+    /// <summary>Signs the app in as a new account through its login page.</summary>
+    public async Task<string> SignInAsync(string? nickName = null, string password = "secret1")
+    {
+        nickName = (await NewClientAsync(nickName, password)).NickName;
+        await OpenAsync("login", "login");
+        await SubmitAsync("loginForm", ("nickName", nickName), ("password", password));
+        await WaitForPageAsync("groups");
+        await WaitForTextAsync("#auth-nav", nickName);
+        return nickName;
+    }
+
     public Task<T> CallAsync<T>(string method, params object?[] args) =>
         Page.EvaluateFunctionAsync<T>("(method, args) => DotNet.invokeMethodAsync('AudioChat.App', method, ...args)", method, args);
 
-    public Task DisposeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => Page.Browser.CloseAsync();
 }
 
 [CollectionDefinition("App")]

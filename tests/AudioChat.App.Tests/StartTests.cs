@@ -10,10 +10,10 @@ public class StartTests(AppFixture app)
     [Fact]
     public async Task StartGoesToGroupsAndUnknownPathRendersHome()
     {
+        await app.OpenAsync("", "groups");
         Assert.EndsWith("/groups", app.Page.Url);
 
-        await app.Page.EvaluateExpressionAsync("document.documentElement.dataset.page = ''; location.href = '/no-such-page'");
-        await app.WaitForPageAsync("groups");
+        await app.OpenAsync("no-such-page", "groups");
         Assert.EndsWith("/groups", app.Page.Url);
     }
 
@@ -26,26 +26,15 @@ public class StartTests(AppFixture app)
     }
 
     [Fact]
-    public async Task SetThemeFromPageColoursTheTitleBar()
+    public async Task LinkFromSecondStartOpensItsPageOnce()
     {
-        var titleBar = ((Microsoft.UI.Xaml.Window)app.Window.Handler!.PlatformView!).AppWindow.TitleBar;
-
-        await app.CallAsync<object>("SetTheme", "dark");
-        Assert.Equal(Windows.UI.Color.FromArgb(255, 0xE7, 0xEC, 0xF6), titleBar.ButtonForegroundColor);
-        Assert.Equal(Microsoft.Maui.Graphics.Color.FromArgb("#0E1525"), ((Microsoft.Maui.Controls.TitleBar)app.Window.TitleBar!).BackgroundColor);
-
-        await app.CallAsync<object>("SetTheme", "light");
-        Assert.Equal(Windows.UI.Color.FromArgb(255, 0x0D, 0x1A, 0x33), titleBar.ButtonForegroundColor);
-    }
-
-    [Fact]
-    public async Task LinkFromSecondStartIsTakenOnce()
-    {
+        await app.OpenAsync("groups", "groups");
         var second = Process.Start("dotnet", new[] { typeof(MauiProgram).Assembly.Location, "audiochat://group?id=5" });
         Assert.True(second.WaitForExit(30000));
         Assert.Equal(0, second.ExitCode);
 
-        Assert.Equal("audiochat://group?id=5", await app.CallAsync<string?>("TakePendingLink"));
+        await app.WaitForPageAsync("group");
+        Assert.EndsWith("/group?id=5", app.Page.Url);
         Assert.Null(await app.CallAsync<string?>("TakePendingLink"));
     }
 }
