@@ -64,7 +64,7 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
         {
             ExecutablePath = "/usr/bin/chromium",
             Headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")),
-            Args = arguments.Append("--app=about:blank").ToArray(),
+            Args = arguments.Append("--test-type").ToArray(),
             IgnoredDefaultArgs = new[] { "--enable-automation" },
             DefaultViewport = null,
             // WebView2 keeps its profile (localStorage among it) in the user's data folder.

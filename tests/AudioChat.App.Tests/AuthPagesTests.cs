@@ -57,6 +57,7 @@ public class AuthPagesTests(AppFixture app)
         await app.WaitForPageAsync("login");
         await app.OpenAsync("groups", "groups");
         Assert.Equal("Вход", (await app.TextAsync("#auth-nav")).Trim());
+        await app.WaitForTextAsync("#myGroupsList", "Войдите");
         Assert.Null(await SecureStorage.Default.GetAsync("auth_access_token"));
     }
 

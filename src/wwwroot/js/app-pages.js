@@ -249,6 +249,83 @@
         await refresh();
     };
 
+    // ---- Список групп ----
+
+    function groupCards(groups, empty) {
+        if (!groups.length) return `<p style="color: var(--text-secondary);">${empty}</p>`;
+        return groups.map(g => `<a class="group-card" href="group?id=${g.id}">
+            <div class="group-card__name">${esc(g.name)}${g.hasPassword ? ' <span title="Вход по паролю">🔒</span>' : ''}</div>
+            ${g.description ? `<div class="group-card__description">${esc(g.description)}</div>` : ''}
+            <div class="group-card__meta">Участников: ${g.memberCount}</div></a>`).join('');
+    }
+
+    pages.groups = async () => {
+        let page = 1;
+        let searchTimer = null;
+
+        async function loadMine() {
+            if (!me) {
+                $('myGroupsList').innerHTML = '<p style="color: var(--text-secondary);"><a href="login">Войдите</a>, чтобы увидеть свои группы</p>';
+                return;
+            }
+            const result = await api('GET', 'api/Groups/my');
+            if (result.ok) $('myGroupsList').innerHTML = groupCards(result.data, 'Вы пока не состоите ни в одной группе');
+        }
+
+        async function loadGlobal() {
+            const result = await api('GET', `api/Groups?page=${page}`);
+            if (!result.ok) return;
+            page = result.data.page;
+            $('globalGroupsList').innerHTML = groupCards(result.data.items, 'Групп пока нет');
+            $('globalGroupsPageInfo').textContent = `Страница ${result.data.page} из ${result.data.totalPages}`;
+            $('globalGroupsPrev').disabled = result.data.page <= 1;
+            $('globalGroupsNext').disabled = result.data.page >= result.data.totalPages;
+        }
+
+        async function search() {
+            const query = $('searchInput').value.trim();
+            // Результаты поиска и обычные разделы занимают одно место: переключаются вместе.
+            show($('searchResultsSection'), !!query);
+            show($('myGroupsSection'), !query);
+            show($('globalGroupsSection'), !query);
+            if (!query) return;
+            const result = await api('GET', `api/Groups/search?q=${encodeURIComponent(query)}`);
+            if (result.ok && $('searchInput').value.trim() === query)
+                $('searchResultsList').innerHTML = groupCards(result.data, 'Ничего не найдено');
+        }
+
+        $('globalGroupsPrev').onclick = () => { page--; loadGlobal(); };
+        $('globalGroupsNext').onclick = () => { page++; loadGlobal(); };
+        $('searchInput').oninput = () => {
+            clearTimeout(searchTimer);
+            searchTimer = setTimeout(search, 300);
+        };
+
+        $('createGroupBtn').onclick = () => {
+            if (!me) return go('login');
+            $('groupNameError').textContent = '';
+            show($('createGroupModal'), true);
+            $('groupName').focus();
+        };
+        $('createGroupForm').onsubmit = async e => {
+            e.preventDefault();
+            const name = $('groupName').value.trim();
+            if (!name) {
+                $('groupNameError').textContent = 'Введите название группы';
+                return;
+            }
+            const result = await api('POST', 'api/Groups', {
+                name,
+                description: $('groupDescription').value.trim() || null,
+                password: $('groupPassword').value || null
+            });
+            if (result.ok) go(`group?id=${result.data.id}`);
+            else $('groupNameError').textContent = (result.data && result.data.errors && result.data.errors.name) || errorText(result, 'Не удалось создать группу');
+        };
+
+        await Promise.all([loadMine(), loadGlobal()]);
+    };
+
     window.AppPages = {
         async load(name) {
             pageTimers.forEach(clearInterval);
