@@ -58,7 +58,7 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
             {
                 "--no-sandbox", "--use-fake-device-for-media-stream", "--use-fake-ui-for-media-stream",
                 "--auto-accept-this-tab-capture", "--disable-background-networking", "--disable-component-update",
-                "--disable-sync", "--no-first-run",
+                "--disable-sync", "--no-first-run", "--window-size=1280,800",
             });
         var browser = await Puppeteer.LaunchAsync(new LaunchOptions
         {
@@ -68,7 +68,7 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
             IgnoredDefaultArgs = new[] { "--enable-automation" },
             DefaultViewport = null,
             // WebView2 keeps its profile (localStorage among it) in the user's data folder.
-            UserDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AudioChat.App", "WebView"),
+            UserDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "AudioChat.App", "WebView"),
         });
         browser.Disconnected += (_, _) => closed();
         var page = (await browser.PagesAsync()).FirstOrDefault() ?? await browser.NewPageAsync();

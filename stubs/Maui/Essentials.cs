@@ -9,7 +9,8 @@ namespace Microsoft.Maui.Storage;
 sealed class FileSecureStorage : ISecureStorage
 {
     static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AudioChat.App", "secure-storage.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "AudioChat.App", "secure-storage.json");
 
     readonly object _lock = new();
 

@@ -98,6 +98,43 @@ public sealed class AppFixture : IAsyncLifetime
         return nickName;
     }
 
+    public static async Task<int> CreateGroupAsync(HttpClient client, string? password = null)
+    {
+        var response = await client.PostAsJsonAsync("api/Groups", new { name = "Группа " + Guid.NewGuid().ToString("N")[..6], password });
+        return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
+    }
+
+    /// <summary>Polls a list until an item is found.</summary>
+    public static async Task<JsonElement> WaitForAsync(HttpClient client, string url, Func<JsonElement, bool> found)
+    {
+        for (var i = 0; i < 50; i++)
+        {
+            var items = await client.GetFromJsonAsync<JsonElement>(url);
+            foreach (var item in items.EnumerateArray())
+                if (found(item)) return item;
+            await Task.Delay(200);
+        }
+        throw new TimeoutException(url);
+    }
+
+    public Task<bool> VisibleAsync(string id) =>
+        Page.EvaluateFunctionAsync<bool>("id => { const e = document.getElementById(id); return !e.classList.contains('hidden') && !e.hidden && e.style.display !== 'none'; }", id);
+
+    /// <summary>The app's user creates a group through its page and a second user joins it.</summary>
+    public async Task<(int GroupId, HttpClient Peer, string PeerNick)> OwnGroupWithPeerAsync()
+    {
+        await SignInAsync();
+        await OpenAsync("groups", "groups");
+        await Page.ClickAsync("#createGroupBtn");
+        await SubmitAsync("createGroupForm", ("groupName", "Своя " + Guid.NewGuid().ToString("N")[..6]));
+        await WaitForPageAsync("group");
+        var groupId = int.Parse(Page.Url.Split("id=")[1]);
+        var (peer, peerNick, _) = await NewClientAsync();
+        (await peer.PostAsJsonAsync($"api/Groups/{groupId}/join", new { })).EnsureSuccessStatusCode();
+        await WaitForTextAsync("#membersList", peerNick);
+        return (groupId, peer, peerNick);
+    }
+
     public Task<T> CallAsync<T>(string method, params object?[] args) =>
         Page.EvaluateFunctionAsync<T>("(method, args) => DotNet.invokeMethodAsync('AudioChat.App', method, ...args)", method, args);
 

@@ -89,10 +89,14 @@ public class AuthPagesTests(AppFixture app)
 
         await app.SignInAsync("admin", "admin-password");
         await app.OpenAsync("admin", "admin");
-        var before = int.Parse(await app.TextAsync("#total-connections"));
+        var (admin, _, _) = await app.NewClientAsync("admin", "admin-password");
+        var shownAt = await app.TextAsync("#last-update");
         await app.NewClientAsync();
-        await app.Page.WaitForFunctionAsync("n => +document.getElementById('total-connections').textContent > n",
-            new PuppeteerSharp.WaitForFunctionOptions { Timeout = 15000 }, before);
+        // The next refresh (every 10 s) shows the server's count, which now includes the new client.
+        await app.Page.WaitForFunctionAsync("t => document.getElementById('last-update').textContent !== t",
+            new PuppeteerSharp.WaitForFunctionOptions { Timeout = 15000 }, shownAt);
+        var stats = await admin.GetFromJsonAsync<System.Text.Json.JsonElement>("api/Admin/stats");
+        Assert.Equal(stats.GetProperty("totalConnections").GetInt32().ToString(), await app.TextAsync("#total-connections"));
     }
 
     static async Task WaitUntil(Func<bool> condition)
