@@ -50,6 +50,16 @@ public class AuthPagesTests(AppFixture app)
     }
 
     [Fact]
+    public async Task StaleAccessTokenIsRefreshedAndTheCallRetried()
+    {
+        var nickName = await app.SignInAsync();
+        await SecureStorage.Default.SetAsync("auth_access_token", "stale");
+        await app.OpenAsync("groups", "groups");
+        await app.WaitForTextAsync("#auth-nav", nickName);
+        Assert.NotEqual("stale", await SecureStorage.Default.GetAsync("auth_access_token"));
+    }
+
+    [Fact]
     public async Task LogoutEndsTheSession()
     {
         await app.SignInAsync();
