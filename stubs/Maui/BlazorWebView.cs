@@ -4,6 +4,7 @@
 // window.external.sendMessage/receiveMessage are bridged to the manager's messages, as WebView2 does.
 // The microphone and the permission prompt stand in through Chromium's fake media flags.
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using PuppeteerSharp;
 
@@ -145,4 +146,11 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
             return true;
         }
     }
+}
+
+/// <summary>The BlazorWebView's service registration; the served WebView package does the work.</summary>
+public static class BlazorWebViewServiceCollectionExtensions
+{
+    public static IServiceCollection AddMauiBlazorWebView(this IServiceCollection services) =>
+        services.AddBlazorWebView();
 }
