@@ -59,17 +59,19 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
             {
                 "--no-sandbox", "--use-fake-device-for-media-stream", "--use-fake-ui-for-media-stream",
                 "--auto-accept-this-tab-capture", "--disable-background-networking", "--disable-component-update",
-                "--disable-sync", "--no-first-run", "--window-size=1280,800",
+                "--disable-sync", "--no-first-run", "--test-type", "--window-size=1280,800",
             });
+        // WebView2 keeps its profile (localStorage among it) in the user's data folder.
+        var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+            Environment.SpecialFolderOption.Create), "AudioChat.App", "WebView");
         var browser = await Puppeteer.LaunchAsync(new LaunchOptions
         {
             ExecutablePath = "/usr/bin/chromium",
             Headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")),
-            Args = arguments.Append("--test-type").ToArray(),
+            Args = arguments.ToArray(),
             IgnoredDefaultArgs = new[] { "--enable-automation" },
             DefaultViewport = null,
-            // WebView2 keeps its profile (localStorage among it) in the user's data folder.
-            UserDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "AudioChat.App", "WebView"),
+            UserDataDir = profile,
         });
         browser.Disconnected += (_, _) => closed();
         var page = (await browser.PagesAsync()).FirstOrDefault() ?? await browser.NewPageAsync();

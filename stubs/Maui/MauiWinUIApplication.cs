@@ -1,7 +1,8 @@
 // Stand-in for Microsoft.Maui.MauiWinUIApplication, MAUI's WinUI host, which plain net10.0 lacks. On
-// launch it builds the MAUI app, points Essentials' MainThread and SecureStorage at this host (see
-// Essentials.cs) and MAUI's dispatcher at its UI thread, creates the MAUI window through IApplication.CreateWindow, gives it a handler whose
-// PlatformView is the stand-in WinUI window, and shows the page's BlazorWebView.
+// launch it points MAUI's dispatcher and Essentials' MainThread at its UI thread and SecureStorage at
+// the store in Essentials.cs, builds the MAUI app, creates the MAUI window through
+// IApplication.CreateWindow, gives it a handler whose PlatformView is the stand-in WinUI window, and
+// shows the page's BlazorWebView.
 using System.Reflection;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Maui.Dispatching;
@@ -19,14 +20,11 @@ public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application, IPla
 
     protected override async void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
-        var uiThread = Thread.CurrentThread;
-        var uiContext = SynchronizationContext.Current!;
-        CallInternal(typeof(MainThread), "SetCustomImplementation",
-            (Func<bool>)(() => Thread.CurrentThread == uiThread),
-            (Action<Action>)(action => uiContext.Post(_ => action(), null)));
-        CallInternal(typeof(SecureStorage), "SetDefault", new FileSecureStorage());
-        var dispatcher = new UiDispatcher(uiThread, uiContext);
+        var dispatcher = new UiDispatcher(Thread.CurrentThread, SynchronizationContext.Current!);
         DispatcherProvider.SetCurrent(new UiDispatcherProvider(dispatcher));
+        CallInternal(typeof(MainThread), "SetCustomImplementation",
+            (Func<bool>)(() => !dispatcher.IsDispatchRequired), (Action<Action>)(action => dispatcher.Dispatch(action)));
+        CallInternal(typeof(SecureStorage), "SetDefault", new FileSecureStorage());
 
         var mauiApp = CreateMauiApp();
         Services = mauiApp.Services;

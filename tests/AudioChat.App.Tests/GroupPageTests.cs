@@ -63,7 +63,7 @@ public class GroupPageTests(AppFixture app)
     [Fact]
     public async Task InvitationByNickAndAcceptedFromToast()
     {
-        var (groupId, peer, _) = await app.OwnGroupWithPeerAsync();
+        var (groupId, _, _) = await app.OwnGroupWithPeerAsync();
         var (invited, invitedNick, _) = await app.NewClientAsync();
 
         await app.Page.ClickAsync("#inviteBtn");
@@ -107,7 +107,7 @@ public class GroupPageTests(AppFixture app)
         // A member's side: a notice from another owner shows as a toast.
         var (other, _, _) = await app.NewClientAsync();
         var otherGroup = await AppFixture.CreateGroupAsync(other);
-        (await app.CallAsync<JsonElement>("ApiRequest", "POST", $"api/Groups/{otherGroup}/join", "{}")).GetProperty("status").GetInt32();
+        await app.CallAsync<JsonElement>("ApiRequest", "POST", $"api/Groups/{otherGroup}/join", "{}");
         var members = (await other.GetFromJsonAsync<JsonElement>($"api/Groups/{otherGroup}")).GetProperty("members");
         var ids = members.EnumerateArray().Select(m => m.GetProperty("id").GetInt32()).ToArray();
         (await other.PostAsJsonAsync($"api/Groups/{otherGroup}/notices", new { text = "Всем привет", userIds = ids })).EnsureSuccessStatusCode();

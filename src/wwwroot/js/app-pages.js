@@ -23,6 +23,15 @@
         if (element) element.classList.toggle('hidden', !visible);
     }
 
+    const renderedHtml = new WeakMap();
+
+    /** Перерисовывает элемент, только если его разметка изменилась. */
+    function setHtml(element, html) {
+        if (renderedHtml.get(element) === html) return;
+        renderedHtml.set(element, html);
+        element.innerHTML = html;
+    }
+
     function every(ms, action) {
         pageTimers.push(setInterval(action, ms));
     }
@@ -406,8 +415,8 @@
             const html = (group.channels.map(c => channelHtml(group, c)).join('')
                 || '<p style="color: var(--text-secondary);">Голосовых каналов пока нет</p>')
                 + '<button type="button" class="btn btn-sm" data-action="settings" style="width: 100%;">Настройки звука</button>';
-            for (const list of [$('audioChannelsList'), $('mobileAudioChannelsList')])
-                if (list.dataset.html !== html) { list.dataset.html = html; list.innerHTML = html; }
+            setHtml($('audioChannelsList'), html);
+            setHtml($('mobileAudioChannelsList'), html);
 
             const total = group.channels.reduce((sum, c) => sum + c.participants.length, 0);
             $('voiceNowCount').hidden = total === 0;
@@ -838,14 +847,7 @@
         let group = null;
         let lastMessageId = 0;
         let pollingMessages = false;
-        let rendered = {};
         const voice = voiceSection(() => group, () => loadGroup());
-
-        function renderOnce(key, element, html) {
-            if (rendered[key] === html) return;
-            rendered[key] = html;
-            element.innerHTML = html;
-        }
 
         async function loadGroup() {
             const result = await api('GET', `api/Groups/${id}`);
@@ -864,9 +866,9 @@
             $('inviteCard').hidden = !group.isMember;
             $('noticeBtn').hidden = !group.isOwner;
             $('sfxBanOption').hidden = !group.isOwner;
-            renderOnce('members', $('membersList'), membersHtml(group.members));
+            setHtml($('membersList'), membersHtml(group.members));
             if (!group.isMember)
-                renderOnce('chat', $('messagesContainer'), '<p style="color: var(--text-secondary); text-align: center;">Вступите в группу, чтобы читать чат и писать в него</p>');
+                setHtml($('messagesContainer'), '<p style="color: var(--text-secondary); text-align: center;">Вступите в группу, чтобы читать чат и писать в него</p>');
             else if (!wasMember) pollMessages();
             voice.render();
         }
@@ -879,7 +881,7 @@
                 if (!result.ok) return;
                 const container = $('messagesContainer');
                 if (lastMessageId === 0) {
-                    rendered.chat = null;
+                    renderedHtml.delete(container);
                     container.innerHTML = '<p class="messages-empty" style="color: var(--text-secondary); text-align: center;">Сообщений пока нет</p>';
                 }
                 for (const message of result.data) {
