@@ -64,6 +64,13 @@ public class BlazorWebView : Microsoft.Maui.Controls.View
         // WebView2 keeps its profile (localStorage among it) in the user's data folder.
         var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolderOption.Create), "AudioChat.App", "WebView");
+        // WebView2 saves no passwords unless the app turns it on, and this app never does: Chromium's profile starts so too.
+        var preferences = Path.Combine(profile, "Default", "Preferences");
+        if (!File.Exists(preferences))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(preferences)!);
+            File.WriteAllText(preferences, "{\"credentials_enable_service\":false,\"profile\":{\"password_manager_enabled\":false}}");
+        }
         var browser = await Puppeteer.LaunchAsync(new LaunchOptions
         {
             ExecutablePath = "/usr/bin/chromium",

@@ -118,7 +118,7 @@ public sealed class AppFixture : IAsyncLifetime
     }
 
     public Task<bool> VisibleAsync(string id) =>
-        Page.EvaluateFunctionAsync<bool>("id => { const e = document.getElementById(id); return !e.classList.contains('hidden') && !e.hidden && e.style.display !== 'none'; }", id);
+        Page.EvaluateFunctionAsync<bool>("id => document.getElementById(id).checkVisibility()", id);
 
     /// <summary>The app's user creates a group through its page and a second user joins it.</summary>
     public async Task<(int GroupId, HttpClient Peer, string PeerNick)> OwnGroupWithPeerAsync()

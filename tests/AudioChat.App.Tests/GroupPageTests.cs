@@ -21,6 +21,7 @@ public class GroupPageTests(AppFixture app)
         await app.Page.ClickAsync("#joinGroupBtn");
         await app.WaitForTextAsync("#membersList", nickName);
         Assert.False(await app.VisibleAsync("joinGroupBtn"));
+        Assert.False(await app.VisibleAsync("noticeBtn"));
 
         await app.OpenAsync($"group?id={passwordGroup}", "group");
         await app.Page.ClickAsync("#joinGroupBtn");
