@@ -117,6 +117,13 @@ public sealed class AppFixture : IAsyncLifetime
         throw new TimeoutException(url);
     }
 
+    /// <summary>Waits until a condition on the native side holds.</summary>
+    public static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+
     public Task<bool> VisibleAsync(string id) =>
         Page.EvaluateFunctionAsync<bool>("id => document.getElementById(id).checkVisibility()", id);
 

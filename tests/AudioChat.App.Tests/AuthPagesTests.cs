@@ -82,7 +82,7 @@ public class AuthPagesTests(AppFixture app)
         var after = await app.Page.EvaluateExpressionAsync<string>("document.documentElement.dataset.theme");
         Assert.NotEqual(before, after);
         var foreground = after == "dark" ? Windows.UI.Color.FromArgb(255, 0xE7, 0xEC, 0xF6) : Windows.UI.Color.FromArgb(255, 0x0D, 0x1A, 0x33);
-        await WaitUntil(() => titleBar.ButtonForegroundColor == foreground);
+        await AppFixture.WaitUntil(() => titleBar.ButtonForegroundColor == foreground);
         Assert.Equal(after == "dark" ? "#0E1525" : "#F5F8FD", ((Microsoft.Maui.Controls.TitleBar)app.Window.TitleBar!).BackgroundColor.ToHex());
 
         await app.OpenAsync("groups", "groups");
@@ -94,8 +94,8 @@ public class AuthPagesTests(AppFixture app)
     {
         await app.SignInAsync();
         await app.OpenAsync("admin", "admin");
-        Assert.True(await app.Page.EvaluateExpressionAsync<bool>("getComputedStyle(document.getElementById('access-denied')).display !== 'none'"));
-        Assert.True(await app.Page.EvaluateExpressionAsync<bool>("getComputedStyle(document.getElementById('admin-content')).display === 'none'"));
+        Assert.True(await app.VisibleAsync("access-denied"));
+        Assert.False(await app.VisibleAsync("admin-content"));
 
         await app.SignInAsync("admin", "admin-password");
         await app.OpenAsync("admin", "admin");
@@ -107,11 +107,5 @@ public class AuthPagesTests(AppFixture app)
             new PuppeteerSharp.WaitForFunctionOptions { Timeout = 15000 }, shownAt);
         var stats = await admin.GetFromJsonAsync<System.Text.Json.JsonElement>("api/Admin/stats");
         Assert.Equal(stats.GetProperty("totalConnections").GetInt32().ToString(), await app.TextAsync("#total-connections"));
-    }
-
-    static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
     }
 }

@@ -7,9 +7,6 @@ namespace AudioChat.App.Tests;
 [Collection("App")]
 public class GroupsPageTests(AppFixture app)
 {
-    Task<bool> Visible(string id) =>
-        app.Page.EvaluateFunctionAsync<bool>("id => !document.getElementById(id).classList.contains('hidden')", id);
-
     async Task CreateGroupAsync(string name, string password)
     {
         await app.OpenAsync("groups", "groups");
@@ -38,9 +35,9 @@ public class GroupsPageTests(AppFixture app)
 
         await app.Page.TypeAsync("#searchInput", tag);
         await app.WaitForTextAsync("#searchResultsList", $"Закрытая {tag}");
-        Assert.True(await Visible("searchResultsSection"));
-        Assert.False(await Visible("myGroupsSection"));
-        Assert.False(await Visible("globalGroupsSection"));
+        Assert.True(await app.VisibleAsync("searchResultsSection"));
+        Assert.False(await app.VisibleAsync("myGroupsSection"));
+        Assert.False(await app.VisibleAsync("globalGroupsSection"));
         var cards = await app.Page.EvaluateExpressionAsync<JsonElement>(
             "[...document.querySelectorAll('#searchResultsList .group-card')].map(c => [c.getAttribute('href'), c.textContent.includes('🔒')])");
         Assert.Equal(2, cards.GetArrayLength());
@@ -49,8 +46,8 @@ public class GroupsPageTests(AppFixture app)
 
         await app.Page.EvaluateExpressionAsync("const s = document.getElementById('searchInput'); s.value = ''; s.dispatchEvent(new Event('input'))");
         await app.Page.WaitForFunctionAsync("() => document.getElementById('searchResultsSection').classList.contains('hidden')");
-        Assert.True(await Visible("myGroupsSection"));
-        Assert.True(await Visible("globalGroupsSection"));
+        Assert.True(await app.VisibleAsync("myGroupsSection"));
+        Assert.True(await app.VisibleAsync("globalGroupsSection"));
 
         // More groups than one page holds (12).
         var (client, _, _) = await app.NewClientAsync();

@@ -28,12 +28,6 @@ public class VoiceTests(AppFixture app)
         (await client.GetFromJsonAsync<JsonElement>($"api/Groups/{groupId}")).GetProperty("channels")[0]
             .GetProperty("participants").EnumerateArray().ToArray();
 
-    static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task JoinMuteAndLeave()
     {
@@ -42,7 +36,7 @@ public class VoiceTests(AppFixture app)
         (await peer.PostAsync($"api/Channels/{channelId}/join", null)).EnsureSuccessStatusCode();
 
         await ClickAsync(channelId, "join");
-        await WaitUntil(() => _audio.IsRunning && _audio.ChannelName == "Болталка" && GlobalHotkeys.Keys != null);
+        await AppFixture.WaitUntil(() => _audio.IsRunning && _audio.ChannelName == "Болталка" && GlobalHotkeys.Keys != null);
         var offer = await AppFixture.WaitForAsync(peer, $"api/Channels/{channelId}/signals",
             s => JsonDocument.Parse(s.GetProperty("data").GetString()!).RootElement.GetProperty("type").GetString() == "offer");
         Assert.Contains("m=audio", JsonDocument.Parse(offer.GetProperty("data").GetString()!).RootElement.GetProperty("sdp").GetString());
@@ -54,12 +48,12 @@ public class VoiceTests(AppFixture app)
         Assert.DoesNotContain(peerNick, await app.TextAsync("#audioParticipantsList"));
 
         await ClickAsync(channelId, "mute");
-        await WaitUntil(() => _audio.IsMuted);
+        await AppFixture.WaitUntil(() => _audio.IsMuted);
         await app.WaitForTextAsync("#audioParticipantsList", "🔇");
         Assert.True((await ParticipantsAsync(peer, groupId)).Single().GetProperty("muted").GetBoolean());
 
         await ClickAsync(channelId, "leave");
-        await WaitUntil(() => !_audio.IsRunning && GlobalHotkeys.Keys == null);
+        await AppFixture.WaitUntil(() => !_audio.IsRunning && GlobalHotkeys.Keys == null);
         Assert.Empty(await ParticipantsAsync(peer, groupId));
     }
 
@@ -83,7 +77,7 @@ public class VoiceTests(AppFixture app)
         await app.Page.ClickAsync("#audioSettingsCancelBtn");
 
         await ClickAsync(channelId, "join");
-        await WaitUntil(() => GlobalHotkeys.Keys == (86, 0));
+        await AppFixture.WaitUntil(() => GlobalHotkeys.Keys == (86, 0));
         const string live = "AppPages.voice.stream.getAudioTracks()[0].enabled";
         Assert.False(await app.Page.EvaluateExpressionAsync<bool>(live));
 

@@ -426,8 +426,8 @@
             const channel = v && group.channels.find(c => c.id === v.channelId);
             $('audioParticipantsSection').style.display = channel ? '' : 'none';
             if (!channel) return;
-            $('audioParticipantsList').innerHTML = channel.participants
-                .map(p => `<div class="member">${esc(p.nickName)}${p.muted ? ' 🔇' : ''}</div>`).join('');
+            setHtml($('audioParticipantsList'), channel.participants
+                .map(p => `<div class="member">${esc(p.nickName)}${p.muted ? ' 🔇' : ''}</div>`).join(''));
             // Ушедшие участники: их соединения закрываются.
             for (const [userId, peer] of v.peers)
                 if (!channel.participants.some(p => p.id === userId)) closePeer(v, userId, peer);
