@@ -66,8 +66,8 @@ public class ApiSession(IHttpClientFactory httpClientFactory, ILogger<ApiSession
                 // Сохраняем логин/пароль для auto-login только после успешного входа
                 if (isLogin)
                     await SaveCredentialsAsync(body);
-                // Гость сбрасывает сохранённые учётные данные, чтобы auto-login не поднимал прежнюю сессию
-                else if (isGuest)
+                // Гость и новая регистрация сбрасывают сохранённые учётные данные, чтобы auto-login не поднимал прежнюю сессию
+                else
                 {
                     Remove(SavedNickNameKey);
                     Remove(SavedPasswordKey);

@@ -82,7 +82,7 @@ public class ApiSessionTests
     }
 
     [Fact]
-    public async Task GuestAndLogoutDropSavedCredentials()
+    public async Task GuestRegistrationAndLogoutDropSavedCredentials()
     {
         var nickName = await RegisterAsync();
         await _session.SendAsync("POST", "api/Auth/login", Credentials(nickName));
@@ -90,6 +90,13 @@ public class ApiSessionTests
         Assert.Equal(200, guest.Status);
         Assert.Null(await Stored("auth_saved_nickname"));
         Assert.StartsWith("Гость-", await MeAsync());
+
+        // A new account registered over a saved one: auto-login must not bring the old one back.
+        await _session.SendAsync("POST", "api/Auth/login", Credentials(nickName));
+        await RegisterAsync();
+        Assert.Null(await Stored("auth_saved_nickname"));
+        await SecureStorage.Default.SetAsync("auth_refresh_token", "expired");
+        Assert.Equal(401, (await _session.SendAsync("POST", "api/Auth/refresh", null)).Status);
 
         await _session.SendAsync("POST", "api/Auth/login", Credentials(nickName));
         await _session.SendAsync("POST", "api/Auth/logout", null);
