@@ -47,7 +47,7 @@ public class UpdateService
             // The version comes from the AppVersion assembly metadata. If it is missing or
             // unparsable, 0.0 is used, so any valid manifest version counts as newer.
             var value = typeof(UpdateService).Assembly
-                .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+                .GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key == "AppVersion")?.Value;
             return Version.TryParse(value, out var version) ? version : new Version(0, 0);
         }
@@ -197,7 +197,7 @@ public class UpdateService
     private HttpClient CreateClient()
     {
         // The "api" client must have a BaseAddress, since InstallAsync dereferences it.
-        var client = _httpClientFactory.CreateClient("api");
+        var client = _httpClientFactory.CreateClient(ApiSession.HttpClientName);
 
         // Для локальной проверки обновлений можно направить клиент на
         // локально запущенный сервер; в обычной работе переменная не задана.

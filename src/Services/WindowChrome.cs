@@ -28,7 +28,7 @@ public static class WindowChrome
     {
         // Only the first open window is styled; with no application or no windows, nothing
         // changes.
-        var window = System.Linq.Enumerable.FirstOrDefault(Microsoft.Maui.Controls.Application.Current?.Windows ?? (System.Collections.Generic.IEnumerable<Microsoft.Maui.Controls.Window>)System.Array.Empty<Microsoft.Maui.Controls.Window>());
+        var window = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault();
         if (window is null) return;
 
         var background = dark ? DarkBackground : LightBackground;
